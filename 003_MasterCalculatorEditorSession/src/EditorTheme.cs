@@ -16,18 +16,11 @@ namespace MasterCalculator.EditorSession
         internal static readonly Color Border = Color.FromArgb(221, 214, 238);
 
         /// <summary>
-        /// A closed outline with quarter-circle corners of the given radius.
+        /// A closed outline with quarter-circle corners of the given radius, as the submenu card draws it.
         /// </summary>
         internal static GraphicsPath Round(RectangleF bounds, float radius)
         {
-            float d = radius * 2;
-            var path = new GraphicsPath();
-            path.AddArc(bounds.Left, bounds.Top, d, d, 180, 90);
-            path.AddArc(bounds.Right - d, bounds.Top, d, d, 270, 90);
-            path.AddArc(bounds.Right - d, bounds.Bottom - d, d, d, 0, 90);
-            path.AddArc(bounds.Left, bounds.Bottom - d, d, d, 90, 90);
-            path.CloseFigure();
-            return path;
+            return SubmenuCard.Shape(bounds, radius);
         }
     }
 
