@@ -45,19 +45,12 @@ namespace MasterCalculator.Tests
         [Fact]
         public void ActivationShowsDeviceRefusalAndCopiesSerial()
         {
-            int port;
-            using (var service = Stubs.Start("servico-licencas.py", out port))
-            {
-                string root = Programs.CopyRoot();
-                File.WriteAllText(Path.Combine(root, "licencas.url"), "http://127.0.0.1:" + port + "/");
-                string[] windows;
-                try { Assert.Equal(4, Programs.Run(Path.Combine(root, "MasterCalculator.Licenca.exe"), out windows, 4000, null, "Copiar serial")); }
-                finally { service.Kill(); }
-                string window = Assert.Single(windows), serial = Codec.DisplayDevice(Codec.MachineDevice());
-                Assert.Contains("Licença não liberada para este PC: o dispositivo " + Codec.MachineDevice() + " não tem licença ativa neste serviço.", window);
-                Assert.Contains("Serial copiado ✓", window);
-                Assert.Contains("Área de transferência: " + serial, window);
-            }
+            string[] windows;
+            Assert.Equal(4, Programs.RunWithLicenceService("MasterCalculator.Licenca.exe", out windows, 4000, null, "Copiar serial"));
+            string window = Assert.Single(windows), serial = Codec.DisplayDevice(Codec.MachineDevice());
+            Assert.Contains("Licença não liberada para este PC: o dispositivo " + Codec.MachineDevice() + " não tem licença ativa neste serviço.", window);
+            Assert.Contains("Serial copiado ✓", window);
+            Assert.Contains("Área de transferência: " + serial, window);
         }
 
         [Fact]

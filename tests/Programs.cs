@@ -46,6 +46,19 @@ namespace MasterCalculator.Tests
             finally { AppDomain.Unload(domain); }
         }
 
+        // Runs a program from a copy of the root whose licencas.url points at a running licence stand-in.
+        public static int RunWithLicenceService(string program, out string[] windows, int openMs, string[] arguments, params string[] click)
+        {
+            int port;
+            using (var service = Stubs.Start("servico-licencas.py", out port))
+            {
+                string root = CopyRoot();
+                File.WriteAllText(Path.Combine(root, "licencas.url"), "http://127.0.0.1:" + port + "/");
+                try { return Run(Path.Combine(root, program), out windows, openMs, arguments, click); }
+                finally { service.Kill(); }
+            }
+        }
+
         int Execute(string exe, string[] arguments, int openMs, string[] click, out string[] windows)
         {
             var shown = new List<string>();
