@@ -7,6 +7,7 @@ using Xunit;
 
 namespace MasterCalculator.Tests
 {
+    [Collection("licencas.url")]
     public class OnlineClientTests
     {
         static void Address(string url) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licencas.url"), url); }
