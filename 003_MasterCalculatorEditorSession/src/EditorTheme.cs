@@ -5,6 +5,8 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("MasterCalculator.Tests")]
+
 namespace MasterCalculator.EditorSession
 {
     internal static class EditorTheme
