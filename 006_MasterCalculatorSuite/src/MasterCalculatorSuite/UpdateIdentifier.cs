@@ -15,7 +15,7 @@ namespace MasterCalculatorSuite {
     }
 
     internal static class UpdateIdentifier {
-        private static string Hash(string path) {
+        internal static string Hash(string path) {
             using (SHA256 sha = SHA256.Create()) using (FileStream stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
         }
 

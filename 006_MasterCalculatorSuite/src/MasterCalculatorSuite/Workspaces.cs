@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace MasterCalculatorSuite {
     internal sealed class WorkItem {
@@ -44,15 +43,11 @@ namespace MasterCalculatorSuite {
                 .Select(parts => new WorkItem { Name = parts[0], Module = parts[1], Working = parts[2], Backup = parts[3] }).Take(20).ToList();
         }
 
-        private static string Digest(string file) {
-            using (SHA256 sha = SHA256.Create()) using (FileStream stream = File.OpenRead(file)) return Convert.ToBase64String(sha.ComputeHash(stream));
-        }
-
         internal void Export(WorkItem item, string destination) {
             string temporary = destination + ".exportando";
             try {
                 File.Copy(item.Working, temporary, true);
-                if (Digest(temporary) != Digest(item.Working)) throw new IOException("A cópia exportada não confere com a cópia de trabalho.");
+                if (UpdateIdentifier.Hash(temporary) != UpdateIdentifier.Hash(item.Working)) throw new IOException("A cópia exportada não confere com a cópia de trabalho.");
                 if (File.Exists(destination)) File.Replace(temporary, destination, destination + ".anterior");
                 else File.Move(temporary, destination);
             } finally { if (File.Exists(temporary)) File.Delete(temporary); }
