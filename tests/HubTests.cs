@@ -126,11 +126,11 @@ namespace MasterCalculator.Tests
             int port;
             using (var service = Stubs.Start("servico-licencas.py", out port))
             {
-                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licencas.url"), "http://127.0.0.1:" + port + "/");
+                OnlineClientTests.Address("http://127.0.0.1:" + port + "/");
                 try { Assert.Contains("Conexão: OK", ConnectionDiagnostics.Run("pt")); }
                 finally { service.Kill(); }
             }
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licencas.url"), "http://127.0.0.1:" + Stubs.FreePort() + "/");
+            OnlineClientTests.Address("http://127.0.0.1:" + Stubs.FreePort() + "/");
             Assert.Contains("Connection: failed", ConnectionDiagnostics.Run("en"));
         }
     }

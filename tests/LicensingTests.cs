@@ -10,7 +10,7 @@ namespace MasterCalculator.Tests
     [Collection("licencas.url")]
     public class OnlineClientTests
     {
-        static void Address(string url) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licencas.url"), url); }
+        internal static void Address(string url) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licencas.url"), url); }
 
         [Fact]
         public void RunningServiceRefusalIsShown()
