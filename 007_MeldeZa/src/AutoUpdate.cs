@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -129,7 +130,8 @@ namespace MeldeZa
             // If the file holds text that TryParse cannot read, nextAllowed becomes MinValue and
             // checks are allowed at once.
             if (File.Exists(throttle))
-                DateTime.TryParse(File.ReadAllText(throttle), out nextAllowed);
+                DateTime.TryParse(File.ReadAllText(throttle), CultureInfo.InvariantCulture,
+                    DateTimeStyles.RoundtripKind, out nextAllowed);
 
             Label status = new Label();
             status.Dock = DockStyle.Bottom;
