@@ -157,7 +157,7 @@ if (blocked) {
       // Save is offered only when at least one save command was found for the job's processes.
       save.Enabled = NativeInput.Saves(pids).Count > 0;
     } else RestoreCore();
-  } catch { message = "Não foi possível acompanhar a ferramenta. Seus processos foram preservados."; blocked = true; explanation.Text = message; }
+  } catch { message = "Não foi possível acompanhar a ferramenta. Seus processos foram preservados."; SetBlocked(true); }
   finally { changingWindows = false; }
  }
  void Restore() {
