@@ -16,8 +16,8 @@ namespace MasterCalculatorSuite {
             Func<string, string, string, string> t = (pt, en, es) => language == "en" ? en : language == "es" ? es : pt;
             StringBuilder report = new StringBuilder();
             report.AppendLine(t("Diagnóstico de conexão", "Connection diagnostics", "Diagnóstico de conexión") + " · " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            report.AppendLine(t("Rede: ", "Network: ", "Red: ") + (NetworkInterface.GetIsNetworkAvailable() ? t("disponível", "available", "disponible") : t("indisponível", "unavailable", "no disponible")));
             try {
+                report.AppendLine(t("Rede: ", "Network: ", "Red: ") + (NetworkInterface.GetIsNetworkAvailable() ? t("disponível", "available", "disponible") : t("indisponível", "unavailable", "no disponible")));
                 Uri service = new Uri(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licencas.url")).Trim());
                 report.AppendLine(t("Serviço de licenças: ", "Licence service: ", "Servicio de licencias: ") + service.Host + ":" + service.Port);
                 IPAddress[] addresses = Dns.GetHostAddresses(service.Host);
