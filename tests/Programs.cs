@@ -6,6 +6,9 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
+// Mono's drawing library is not safe across threads: the programs' windows are opened one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MasterCalculator.Tests
 {
     // Runs a program of the layout as a user starts it: either as its own Mono process, or inside an
@@ -75,7 +78,8 @@ namespace MasterCalculator.Tests
                     // A message box draws its text itself; it is one of the window's string fields.
                     for (Type type = form.GetType(); type != typeof(Form); type = type.BaseType)
                         texts.AddRange(type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(form)));
-                    if (click.Length > 0 && Clipboard.ContainsText()) texts.Add("Área de transferência: " + Clipboard.GetText());
+                    // Only the serial's copy button fills the clipboard; asking an owner that is gone waits long.
+                    if (click.Contains("Copiar serial") && Clipboard.ContainsText()) texts.Add("Área de transferência: " + Clipboard.GetText());
                     shown.Add(string.Join("\n", texts.Where(t => !string.IsNullOrEmpty(t))));
                     form.Close();
                 }
