@@ -7,7 +7,6 @@ using Xunit;
 
 namespace MasterCalculator.Tests
 {
-    [Collection("Mutex de instalação")]
     public class GuardTests
     {
         static string Guard(string root) { return Path.Combine(root, "MasterCalculator.Online.Guard.exe"); }

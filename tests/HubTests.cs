@@ -117,7 +117,6 @@ namespace MasterCalculator.Tests
         }
     }
 
-    [Collection("licencas.url")]
     public class ConnectionDiagnosticsTests
     {
         [Fact]

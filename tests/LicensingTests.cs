@@ -7,7 +7,6 @@ using Xunit;
 
 namespace MasterCalculator.Tests
 {
-    [Collection("licencas.url")]
     public class OnlineClientTests
     {
         internal static void Address(string url) { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "licencas.url"), url); }

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
-// Mono's drawing library is not safe across threads: the programs' windows are opened one test at a time.
+// Mono's drawing library is not safe across threads, and tests share the install mutex and licencas.url: they run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MasterCalculator.Tests

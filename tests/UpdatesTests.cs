@@ -11,8 +11,6 @@ using Xunit;
 
 namespace MasterCalculator.Tests
 {
-    // Shares the install mutex with GuardTests, so the two classes never run at once.
-    [Collection("Mutex de instalação")]
     public class UpdatesTests
     {
         // A release folder whose package.zip replaces the starter's config and adds one new file.
