@@ -10,8 +10,8 @@ internal static class CalculatorLicenseForwarder
 {
     private static int Main(string[] args)
     {
-        var launched = (args.Length == 0) || (args.Length == 1 && args[0] == "--verificar=calculadora");
-        if (!launched)
+        var accepted = (args.Length == 0) || (args.Length == 1 && args[0] == "--verificar=calculadora");
+        if (!accepted)
         {
             return 2;
         }
@@ -20,8 +20,8 @@ internal static class CalculatorLicenseForwarder
         // return this same folder instead of its parent.
         var current = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         var installDir = Path.GetDirectoryName(current);
-        var advanced = Path.Combine(installDir, "MasterCalculator.Licenca.exe");
-        if (!File.Exists(advanced) || !File.Exists(Path.Combine(installDir, "MasterCalculator.instalacao")))
+        var licenseProgram = Path.Combine(installDir, "MasterCalculator.Licenca.exe");
+        if (!File.Exists(licenseProgram) || !File.Exists(Path.Combine(installDir, "MasterCalculator.instalacao")))
         {
             return 4;
         }
@@ -30,7 +30,7 @@ internal static class CalculatorLicenseForwarder
         {
             // Joining with spaces keeps the arguments intact, since only no argument or the single
             // space-free switch gets here.
-            using (var process = Process.Start(new ProcessStartInfo(advanced, string.Join(" ", args))
+            using (var process = Process.Start(new ProcessStartInfo(licenseProgram, string.Join(" ", args))
             {
                 UseShellExecute = false,
                 WorkingDirectory = installDir
