@@ -7,20 +7,12 @@
  * and colours it, and draws either a card or a flat fill. Disposing it restores the saved state.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Linq;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Threading;
 using System.ComponentModel;
-using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
-using System.Management;
-
 
 namespace MasterCalculator.EditorSession
 {
@@ -146,7 +138,7 @@ namespace MasterCalculator.EditorSession
             // Only the same window with the same menu and generation is refused; a different menu
             // or a newer generation replaces the claim.
             if (claims.TryGetValue(candidate.Window, out claim)
-                && (IntPtr)claim.Menu == candidate.Menu && claim.Generation == generation) return false;
+                && claim.Menu == candidate.Menu && claim.Generation == generation) return false;
             Claim replacement;
             replacement.Menu = candidate.Menu;
             replacement.Generation = generation;

@@ -2,10 +2,6 @@
  * A sealed holder with no logic, whose public fields callers set and read directly; each field
  * starts at zero until written.
  */
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Windows.Forms;
-
 namespace MasterCalculator.EditorSession
 {
     public sealed class NativePopupResult

@@ -179,13 +179,13 @@ if (blocked) {
   // dialog it opens clickable.
   var saves = NativeInput.Saves(pids);
   if (saves.Count == 0) { MessageBox.Show(this, "Esta ferramenta não expõe um comando de salvar identificável. Use o fechamento normal; se ela oferecer salvar, confirme na janela dela.", "MasterCalculator"); return; }
-  var save = saves[0];
-  if (!NativeInput.Owned(save.Window, pids)) return;
-  recovery = true; NativeInput.PostMessage(save.Window, NativeInput.WM_COMMAND, new IntPtr((long)save.Id), IntPtr.Zero);
+  var command = saves[0];
+  if (!NativeInput.Owned(command.Window, pids)) return;
+  recovery = true; NativeInput.PostMessage(command.Window, NativeInput.WM_COMMAND, new IntPtr(command.Id), IntPtr.Zero);
  }
  void CloseWork() {
 recovery = true;
-IntPtr owned = IntPtr.Zero;
+IntPtr target = IntPtr.Zero;
 IntPtr fallback = IntPtr.Zero;
 // Picks the unowned visible window of the root process if there is one, else the last unowned one
 // seen, else the first visible one. Example: owned dialog A, unowned child-process window B, then
@@ -196,11 +196,11 @@ foreach (IntPtr window in NativeInput.Windows(pids)) {
   if (fallback == IntPtr.Zero) fallback = window;
   if (NativeInput.HasOwner(window)) continue;
   uint pid; NativeInput.GetWindowThreadProcessId(window, out pid);
-  owned = window;
+  target = window;
   if (pid == job.RootPid) break;
 }
-if (owned == IntPtr.Zero) owned = fallback;
-if (owned != IntPtr.Zero) NativeInput.PostMessage(owned, NativeInput.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+if (target == IntPtr.Zero) target = fallback;
+if (target != IntPtr.Zero) NativeInput.PostMessage(target, NativeInput.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
 } 
  protected override void Dispose(bool disposing) {
   // Disposing stops both timers, re-enables the recorded windows and disposes the job.
