@@ -43,7 +43,7 @@ namespace MasterCalculator.Tests
                 {
                     var latest = UpdatePolicy.Latest();
                     Assert.True((bool)latest["available"]);
-                    string token = UpdatePolicy.S(latest, "authorization");
+                    string token = UpdatePolicy.Text(latest, "authorization");
                     var doc = UpdatePolicy.Verify(token, DateTime.UtcNow, true, key);
                     Assert.True(UpdatePolicy.Newer(doc, UpdatePolicy.InstalledVersion(root), UpdatePolicy.InstalledSequence(root)));
                     string prepared = UpdatePolicy.Download(token, doc);
@@ -67,7 +67,7 @@ namespace MasterCalculator.Tests
             {
                 try
                 {
-                    string token = UpdatePolicy.S(UpdatePolicy.Latest(), "authorization");
+                    string token = UpdatePolicy.Text(UpdatePolicy.Latest(), "authorization");
                     string[] parts = token.Split('.');
                     string forged = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(parts[0])).Replace("\"sequence\": 5", "\"sequence\": 6"))) + "." + parts[1];
                     Assert.Throws<CryptographicException>(() => UpdatePolicy.Verify(forged, DateTime.UtcNow, true, key));

@@ -183,7 +183,7 @@ namespace MeldeZa
                         // The token is verified against the current time, and the release is
                         // accepted only when Newer places it beyond the installed version and
                         // sequence.
-                        string token = UpdatePolicy.S(latest, "authorization");
+                        string token = UpdatePolicy.Text(latest, "authorization");
                         Dictionary<string, object> doc = UpdatePolicy.Verify(
                             token, DateTime.UtcNow, true, null);
                         if (!UpdatePolicy.Newer(doc, UpdatePolicy.InstalledVersion(root),
@@ -193,21 +193,21 @@ namespace MeldeZa
                             return;
                         }
 
-                        status.Text = "Baixando versão " + UpdatePolicy.S(doc, "version") +
+                        status.Text = "Baixando versão " + UpdatePolicy.Text(doc, "version") +
                             " com verificação de segurança…";
                         // A package downloaded earlier in this session is reused when the release
                         // hash is unchanged and package.zip still exists. In that case only the
                         // fresh authorization token is written next to it, so the updater verifies
                         // the current one.
                         if (prepared == null || preparedHash !=
-                            UpdatePolicy.S(doc, "sha256") ||
+                            UpdatePolicy.Text(doc, "sha256") ||
                             !File.Exists(Path.Combine(prepared, "package.zip")))
                         {
                             prepared = await Task.Run(delegate
                             {
                                 return UpdatePolicy.Download(token, doc);
                             });
-                            preparedHash = UpdatePolicy.S(doc, "sha256");
+                            preparedHash = UpdatePolicy.Text(doc, "sha256");
                         }
                         else
                         {

@@ -192,12 +192,12 @@ namespace MeldeZa
                                     "A publicação foi retirada. A versão atual foi preservada.");
                             System.Collections.Generic.Dictionary<string,object>
                                 liveDoc = UpdatePolicy.Verify(
-                                    UpdatePolicy.S(live, "authorization"),
+                                    UpdatePolicy.Text(live, "authorization"),
                                     DateTime.UtcNow, true, null);
-                            if (UpdatePolicy.N(liveDoc, "sequence") !=
-                                UpdatePolicy.N(doc, "sequence") ||
-                                UpdatePolicy.S(liveDoc, "sha256") !=
-                                UpdatePolicy.S(doc, "sha256"))
+                            if (UpdatePolicy.Number(liveDoc, "sequence") !=
+                                UpdatePolicy.Number(doc, "sequence") ||
+                                UpdatePolicy.Text(liveDoc, "sha256") !=
+                                UpdatePolicy.Text(doc, "sha256"))
                                 throw new IOException(
                                     "Há outra publicação. Consulte a atualização novamente.");
                             // From here on the live document is used, and it must still be newer
@@ -211,7 +211,7 @@ namespace MeldeZa
                             UpdateTransaction.Install(root, doc,
                                 Path.Combine(source, "package.zip"), null);
                             AutoUpdate.Log("Atualização instalada: " +
-                                UpdatePolicy.S(doc, "version"));
+                                UpdatePolicy.Text(doc, "version"));
                         }
                     }
                     finally { if (owned) mutex.ReleaseMutex(); }

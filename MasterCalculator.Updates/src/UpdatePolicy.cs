@@ -48,21 +48,21 @@ namespace MasterCalculator.Updates
             return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Fetch(Address));
         }
 
-        public static string S(Dictionary<string, object> doc, string key)
+        public static string Text(Dictionary<string, object> doc, string key)
         {
             object value;
             if (!doc.TryGetValue(key, out value) || value == null) throw new InvalidDataException("Publicação inválida: falta " + key + ".");
             return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
-        public static long N(Dictionary<string, object> doc, string key)
+        public static long Number(Dictionary<string, object> doc, string key)
         {
-            return long.Parse(S(doc, key), CultureInfo.InvariantCulture);
+            return long.Parse(Text(doc, key), CultureInfo.InvariantCulture);
         }
 
         static DateTime Date(Dictionary<string, object> doc, string key)
         {
-            return DateTime.Parse(S(doc, key), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            return DateTime.Parse(Text(doc, key), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace MasterCalculator.Updates
         /// </summary>
         public static bool Newer(Dictionary<string, object> doc, string installedVersion, long installedSequence)
         {
-            return N(doc, "sequence") > installedSequence && new Version(S(doc, "version")) >= new Version(installedVersion);
+            return Number(doc, "sequence") > installedSequence && new Version(Text(doc, "version")) >= new Version(installedVersion);
         }
 
         internal static Dictionary<string, object> Installed(string root)
@@ -104,13 +104,13 @@ namespace MasterCalculator.Updates
         public static string InstalledVersion(string root)
         {
             var installed = Installed(root);
-            return installed == null ? "0.0.0.0" : S(installed, "version");
+            return installed == null ? "0.0.0.0" : Text(installed, "version");
         }
 
         public static long InstalledSequence(string root)
         {
             var installed = Installed(root);
-            return installed == null ? 0 : N(installed, "sequence");
+            return installed == null ? 0 : Number(installed, "sequence");
         }
 
         internal static string Sha256(string file)
@@ -125,11 +125,11 @@ namespace MasterCalculator.Updates
         /// </summary>
         public static string Download(string token, Dictionary<string, object> doc)
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MasterCalculator", "Updates", "pacote-" + N(doc, "sequence"));
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MasterCalculator", "Updates", "pacote-" + Number(doc, "sequence"));
             string package = Path.Combine(folder, "package.zip");
             Directory.CreateDirectory(folder);
-            using (var web = new WebClient()) web.DownloadFile(new Uri(new Uri(Address), S(doc, "package")), package);
-            if (!string.Equals(Sha256(package), S(doc, "sha256"), StringComparison.OrdinalIgnoreCase))
+            using (var web = new WebClient()) web.DownloadFile(new Uri(new Uri(Address), Text(doc, "package")), package);
+            if (!string.Equals(Sha256(package), Text(doc, "sha256"), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(package);
                 throw new InvalidDataException("O pacote baixado não confere com a publicação.");

@@ -39,7 +39,7 @@ namespace MasterCalculator.Updates
 
         public static void Install(string root, Dictionary<string, object> doc, string packageZip, Action<string> progress)
         {
-            if (!string.Equals(UpdatePolicy.Sha256(packageZip), UpdatePolicy.S(doc, "sha256"), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(UpdatePolicy.Sha256(packageZip), UpdatePolicy.Text(doc, "sha256"), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("O pacote não confere com a publicação.");
             string staging = Work(root, "staging"), backup = Work(root, "backup");
             Clean(root);
@@ -60,7 +60,7 @@ namespace MasterCalculator.Updates
                 File.Move(Path.Combine(staging, file), target);
             }
             File.Delete(Work(root, "journal.json"));
-            Write(Work(root, "installed.json"), new Dictionary<string, object> { { "version", UpdatePolicy.S(doc, "version") }, { "sequence", UpdatePolicy.N(doc, "sequence") } });
+            Write(Work(root, "installed.json"), new Dictionary<string, object> { { "version", UpdatePolicy.Text(doc, "version") }, { "sequence", UpdatePolicy.Number(doc, "sequence") } });
             Clean(root);
         }
 

@@ -69,13 +69,13 @@ public static class AutoUpdate{
                 else{
                 var doc=await Task.Run(()=>UpdatePolicy.Latest()); if(hub.IsDisposed)return;
                 if(!doc.TryGetValue("available",out object avail)||!Convert.ToBoolean(avail)){status.Text="MasterCalculator está atualizada";return;}
-                string token=UpdatePolicy.S(doc,"authorization"); var auth=UpdatePolicy.Verify(token,DateTime.UtcNow,true,null);
+                string token=UpdatePolicy.Text(doc,"authorization"); var auth=UpdatePolicy.Verify(token,DateTime.UtcNow,true,null);
                 if(!UpdatePolicy.Newer(auth,UpdatePolicy.InstalledVersion(root),UpdatePolicy.InstalledSequence(root))){status.Text="MasterCalculator está atualizada";return;}
-                status.Text="Baixando versão "+UpdatePolicy.S(auth,"version")+" com verificação de segurança…";
+                status.Text="Baixando versão "+UpdatePolicy.Text(auth,"version")+" com verificação de segurança…";
                 // The package is downloaded again only when the hash changed or package.zip is
                 // gone. Otherwise only the token file is refreshed.
-                if(prepared==null||preparedHash!=UpdatePolicy.S(auth,"sha256")||!File.Exists(Path.Combine(prepared,"package.zip")))
-                    {prepared=await Task.Run(()=>UpdatePolicy.Download(token,auth));preparedHash=UpdatePolicy.S(auth,"sha256");}
+                if(prepared==null||preparedHash!=UpdatePolicy.Text(auth,"sha256")||!File.Exists(Path.Combine(prepared,"package.zip")))
+                    {prepared=await Task.Run(()=>UpdatePolicy.Download(token,auth));preparedHash=UpdatePolicy.Text(auth,"sha256");}
                 else File.WriteAllText(Path.Combine(prepared,"authorization.txt"),token);
                 if(hub.IsDisposed)return;status.Text="Atualização pronta. Será instalada quando as ferramentas estiverem fechadas.";
                 }
