@@ -9,6 +9,7 @@
  * 2 for unrecognised arguments.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -176,21 +177,21 @@ namespace MeldeZa
                                     "Publicação inválida.");
                             string authorization =
                                 File.ReadAllText(authorizationPath);
-                            System.Collections.Generic.Dictionary<string,object>
+                            Dictionary<string,object>
                                 doc = UpdatePolicy.Verify(authorization,
                                 DateTime.UtcNow, true, null);
                             // The publication is queried again at install time. The release must
                             // still be available, and its verified sequence and hash must equal
                             // those of the stored authorization, so a package prepared earlier is
                             // not installed after it has been withdrawn or replaced.
-                            System.Collections.Generic.Dictionary<string,object>
+                            Dictionary<string,object>
                                 live = UpdatePolicy.Latest();
                             object available;
                             if (!live.TryGetValue("available", out available) ||
                                 !Convert.ToBoolean(available))
                                 throw new IOException(
                                     "A publicação foi retirada. A versão atual foi preservada.");
-                            System.Collections.Generic.Dictionary<string,object>
+                            Dictionary<string,object>
                                 liveDoc = UpdatePolicy.Verify(
                                     UpdatePolicy.Text(live, "authorization"),
                                     DateTime.UtcNow, true, null);
